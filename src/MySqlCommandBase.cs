@@ -144,6 +144,7 @@ namespace QuaraNo.Orm.MySql
 					if (conditionJoin != null)
 					{
 						var table = conditionJoin.Table;
+						tables.Add(table);
 						var aliasTable = table as MetaDataAliasTable;
 						if (aliasTable != null)
 						{
@@ -169,12 +170,12 @@ namespace QuaraNo.Orm.MySql
 					if (joinItem != null)
 					{
 						// The side already in the list is treated as the existing table, and the
-						// other side is the one joined. Only the base table is ever added to the
-						// list, so for chained joins Column1's table is joined unless Column1
-						// belongs to the base table.
+						// other side is the one joined. Each joined table is added to the list,
+						// so a chained join can start from a table joined before.
 						iMetaDataTable tbl = tables.Contains(joinItem.Column1.Parent) ?
 							joinItem.Column2.Parent :
 							joinItem.Column1.Parent;
+						tables.Add(tbl);
 
 						var aliasTable = tbl as MetaDataAliasTable;
 						if (aliasTable != null)
@@ -677,7 +678,7 @@ namespace QuaraNo.Orm.MySql
 						var val = condition.Value.ToString();
 						// Boolean mode treats '+' and space as separators. Every non-empty word
 						// gets a wildcard on each side and is made required. For example, "red
-						// -blue" becomes "+*red* -*-blue*", where a leading '-' keeps its sign.
+						// -blue" becomes "+*red* -*blue*", where a leading '-' keeps its sign.
 						val = val.Replace("+", " ").Replace(" ", ",");
 						string[] vals = val.Split(',');
 						val = string.Empty;
@@ -688,7 +689,7 @@ namespace QuaraNo.Orm.MySql
 							if (val.Length > 0) val = val + " ";
 							if (s.StartsWith("-"))
 							{
-								val = val + "-*" + s + "*";
+								val = val + "-*" + s.Substring(1) + "*";
 							}
 							else
 							{
@@ -847,14 +848,13 @@ namespace QuaraNo.Orm.MySql
 					}
 					else
 					{
-						// The value is wrapped in literal single quotes before being bound, so the
-						// quotes become part of the parameter's text.
-						return AddParameter(command, string.Format("'{0}'", value, CultureInfo.InvariantCulture));
+						// Other objects are bound as their text.
+						return AddParameter(command, value.ToString());
 					}
 				case TypeCode.Empty:
 				case TypeCode.Char:
 				case TypeCode.String:
-					return AddParameter(command, string.Format("'{0}'", value, CultureInfo.InvariantCulture).Escape());
+					return AddParameter(command, value);
 				default:
 					return AddParameter(command, value);
 			}

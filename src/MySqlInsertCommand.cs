@@ -38,7 +38,7 @@ namespace QuaraNo.Orm.MySql
                 object value = val is not null ? (val.Value) : null;
 
                 // Primary Key or Automatically anc not dirty, abort (null value wil set default automatically)
-                if ((field.PrimaryKey || field.Automatically) && (!val.IsDirty || IsDataSourceValue(val))) continue;
+                if ((field.PrimaryKey || field.Automatically) && (val is null || !val.IsDirty || IsDataSourceValue(val))) continue;
 
                 // Those ppropriate for saving
                 if (perf++ > 0)

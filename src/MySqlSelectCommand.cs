@@ -148,9 +148,8 @@ namespace QuaraNo.Orm.MySql
                         sql.Append((_inc++ > 0) ? "," : string.Empty).Append(Quote(f));
                     }
                     sql.Append(")");
-                    // COALESCE fields are not added to the alias map, so they cannot be looked up
-                    // through SelectedFields.
                     sql.Append(" AS ").Append(Quote(_fld.Name));  // Export result as Alias
+                    _SelectedFields.Add(_fld.Name, field);
                 }
 
                 // FIELD:[{select count(*) from table t}].c
