@@ -511,10 +511,9 @@ namespace QuaraNo.Orm.MySql
 								emptyList = false;
 							}
 
-							// "IN ()" is not valid SQL, so an empty sequence renders as "IN
-							// (null)". That matches nothing for IN and yields no rows for NOT IN
-							// either, because comparing with NULL is never true.
-							if (emptyList) sCond.Append("null"); // to have valid SQL when using IN or NOT IN with empty list
+							// "IN ()" is not valid SQL, so an empty sequence renders as an empty
+							// subquery: IN matches no row and NOT IN matches every row.
+							if (emptyList) sCond.Append("select null from dual where false"); // to have valid SQL when using IN or NOT IN with empty list
 						}
 						else
 						{
@@ -541,11 +540,9 @@ namespace QuaraNo.Orm.MySql
 					}
 					else
 					{
-						// The parameter is added before the SqlExpression check. When the value is
-						// an expression, that parameter stays in the command unused while the
-						// rendered expression is written instead.
-						var par = AddParameter(command, mdf, qi.Value);
-						if ((qi is Condition) && ((Condition)qi).ValueFormat != null)
+						// An expression value is rendered below rather than bound as a parameter.
+						var par = (qi.Value is SqlExpression) ? null : AddParameter(command, mdf, qi.Value);
+						if ((qi is Condition) && ((Condition)qi).ValueFormat != null && par != null)
 						{
 							sCond.Append(string.Format(((Condition)qi).ValueFormat, par));
 						}

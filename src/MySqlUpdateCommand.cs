@@ -37,8 +37,8 @@ namespace QuaraNo.Orm.MySql
 
             sb.Append(" SET ");
 
-            // Only dirty fields are written; if none are dirty the SQL ends with "SET " followed
-            // directly by WHERE, which is invalid.
+            // Only dirty fields are written; with none there is nothing to set, and the build is
+            // refused rather than leaving an empty SET.
             foreach (FieldValue fieldVal in Values)
             {
                 iMetaDataField imdf = fieldVal.MetaData;
@@ -51,6 +51,7 @@ namespace QuaraNo.Orm.MySql
                 }
                 AddField(command, imdf, fieldVal, sb);
             }
+            if (perf == 0) throw new OrmException("No dirty fields to update");
 
             // Without conditions the update applies to every row.
             temp = ParseConditions(command, Query.Conditions);

@@ -54,7 +54,7 @@ public class SelectTests : DatabaseTest
 		Assert.Equal(new object[] { 3, 5 }, Ids(new Condition(ItemId, ConditionType.In, "3, 5")));
 		Assert.Equal(new object[] { 1, 2 }, Ids(new Condition(ItemId, ConditionType.In, new[] { 1, 2 })));
 		Assert.Empty(Ids(new Condition(ItemId, ConditionType.In, Array.Empty<int>())));
-		Assert.Empty(Ids(new Condition(ItemId, ConditionType.NotIn, Array.Empty<int>())));
+		Assert.Equal(new object[] { 1, 2, 3, 4, 5 }, Ids(new Condition(ItemId, ConditionType.NotIn, Array.Empty<int>())));
 		Assert.Equal(new object[] { 4 }, Ids(new Condition(ItemColor, ConditionType.Null)));
 		Assert.Equal(new object[] { 2, 5 }, Ids(new Condition(ItemParentId, ConditionType.NotNullValue),
 			new Condition(ItemColor, ConditionType.RegExp, "^b") { Where = WhereCondition.OR }));
@@ -64,6 +64,8 @@ public class SelectTests : DatabaseTest
 		Assert.Equal(new object[] { 1, 5 }, Ids(
 			new Condition(ItemName, ConditionType.Equal, "APPLE") { FieldFormat = "UPPER({0})" },
 			new Condition(ItemName, ConditionType.Equal, "PLUM") { ValueFormat = "LOWER({0})", Where = WhereCondition.OR }));
+		Assert.Equal(new object[] { 2 }, Ids(new Condition(ItemName, ConditionType.Equal,
+			new SqlExpression("name", new SqlExpression.SqlExpressionConcat("BAN", "ANA"))) { ValueFormat = "LOWER({0})" }));
 		Assert.Throws<QuaraNo.Orm.Exceptions.UnknownConditionTypeException>(() => Ids(new Condition(ItemId, (ConditionType)99, 1)));
 	}
 

@@ -74,6 +74,7 @@ public class WriteTests : DatabaseTest
 		new MySqlUpdateCommand(new KeyLockedProvider(Connection), query, Values((ItemId, 7), (ItemName, "pear"))).BuildCommand().ExecuteNonQuery();
 
 		Assert.Equal(new object[] { "pear" }, Column("SELECT name FROM item WHERE id = 1"));
+		Assert.Throws<QuaraNo.Orm.Exceptions.OrmException>(() => new MySqlUpdateCommand(new KeyLockedProvider(Connection), query, Values((ItemId, 7))).BuildCommand());
 	}
 
 	[Fact]
