@@ -37,10 +37,10 @@ namespace QuaraNo.Orm.MySql
 
             // With no conditions no WHERE is written and every row of the table (after joins) is
             // deleted.
-            string conditons = ParseConditions(command, Query.Conditions);
-            if (conditons != null && !string.IsNullOrEmpty(conditons))
+            string conditions = ParseConditions(command, Query.Conditions);
+            if (conditions != null && !string.IsNullOrEmpty(conditions))
             {
-                sb.Append(" WHERE ").Append(conditons);
+                sb.Append(" WHERE ").Append(conditions);
             }
 
             command.CommandText = sb.ToString();

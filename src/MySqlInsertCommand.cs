@@ -26,7 +26,7 @@ namespace QuaraNo.Orm.MySql
             var names = new StringBuilder();
             var values = new StringBuilder();
 
-            int perf = 0;
+            int fieldCount = 0;
 
             sb.AppendFormat("INSERT INTO {0} ", Quote(_table));
 
@@ -41,7 +41,7 @@ namespace QuaraNo.Orm.MySql
                 if ((field.PrimaryKey || field.Automatically) && (val is null || !val.IsDirty || IsDataSourceValue(val))) continue;
 
                 // Those ppropriate for saving
-                if (perf++ > 0)
+                if (fieldCount++ > 0)
                 {
                     names.Append(", ");
                     values.Append(", ");

@@ -116,7 +116,7 @@ namespace QuaraNo.Orm.MySql
         /// <returns>A dictionary relating the alias to the field</returns>
         private Dictionary<string, iMetaDataField> ParseSelectedFields(MySqlCommand command, StringBuilder sql, Query query)
         {
-            int perf = 0;
+            int fieldCount = 0;
             string alias;
             // Unique aliases are the default; the option switches to plain field names, which can
             // clash when two tables share a column name.
@@ -127,12 +127,12 @@ namespace QuaraNo.Orm.MySql
             // No fields given means every field of the query table is selected.
             if ((selectedFields is null) || (selectedFields.Count == 0)) selectedFields = new MetaDataFieldCollection(query.Table);
 
-            // Distinct drops repeated fields so the same alias is not added twice; perf still
+            // Distinct drops repeated fields so the same alias is not added twice; fieldCount still
             // counts positions, so aliases follow column order, e.g. the third column is _fld3.
             foreach (iMetaDataField field in selectedFields.ToList().Distinct())
             {
                 // separate the columns with a comma
-                if (perf++ > 0) sql.Append(", ");
+                if (fieldCount++ > 0) sql.Append(", ");
 
                 // FIELD:FieldDB.COALESCE("a,b")
                 if (field is MetaDataCoalesceField _fld)
@@ -165,7 +165,7 @@ namespace QuaraNo.Orm.MySql
                     // An unnamed expression falls back to the positional alias; UniqueAlias never
                     // returns null, so the continue is not reached.
                     if ((string.IsNullOrEmpty(alias = value.Name))
-                        && ((alias = UniqueAlias(perf)) is null)) continue;
+                        && ((alias = UniqueAlias(fieldCount)) is null)) continue;
 
                     sql.Append(" AS ").Append(Quote(alias));
                     _SelectedFields.Add(alias, field);
@@ -183,7 +183,7 @@ namespace QuaraNo.Orm.MySql
                 else if (field is MetaDataFieldWithConversion _convert)
                 {
                     // This alias is written unquoted, unlike the named aliases above.
-                    alias = (useUniqueAlias) ? UniqueAlias(perf) : field.Name;
+                    alias = (useUniqueAlias) ? UniqueAlias(fieldCount) : field.Name;
 
                     switch (_convert.Conversion)
                     {
@@ -210,7 +210,7 @@ namespace QuaraNo.Orm.MySql
                 // FIELD: field with aggregation (COUNT, SUM, MAX, ...)
                 else if (field is MetaDataFieldWithAggregation _num)
                 {
-                    alias = (useUniqueAlias) ? UniqueAlias(perf) : field.Name;
+                    alias = (useUniqueAlias) ? UniqueAlias(fieldCount) : field.Name;
 
                     switch (_num.Aggregation)
                     {
@@ -274,7 +274,7 @@ namespace QuaraNo.Orm.MySql
                 // FIELD:SqlExpression(e=>e.table.field="name");
                 else if (field is SqlExpression sqlExpression)
                 {
-                    string valueName = (useUniqueAlias) ? UniqueAlias(perf) : sqlExpression.Name;
+                    string valueName = (useUniqueAlias) ? UniqueAlias(fieldCount) : sqlExpression.Name;
                     sql.Append(RenderSqlExpression(command, sqlExpression));
                     sql.Append(" as ").Append(valueName);
                     _SelectedFields.Add(valueName, field);
@@ -293,7 +293,7 @@ namespace QuaraNo.Orm.MySql
                 {
                     if (useUniqueAlias)
                     {
-                        alias = UniqueAlias(perf);
+                        alias = UniqueAlias(fieldCount);
                     }
                     else
                     {
@@ -308,7 +308,7 @@ namespace QuaraNo.Orm.MySql
         }
 
         /// <summary>
-        /// Positional alias, e.g. counter 2 gives "_fld2"; perf has already been incremented, so
+        /// Positional alias, e.g. counter 2 gives "_fld2"; fieldCount has already been incremented, so
         /// numbering starts at _fld1.
         /// </summary>
         private string UniqueAlias(int counter)

@@ -22,7 +22,7 @@ namespace QuaraNo.Orm.MySql
 
             var sb = new StringBuilder();
             string temp = null;
-            int perf = 0;
+            int fieldCount = 0;
 
             // When the provider does not allow primary key updates, key columns are left out of
             // SET even if dirty.
@@ -45,13 +45,13 @@ namespace QuaraNo.Orm.MySql
 
                 if (!fieldVal.IsDirty || (imdf.PrimaryKey && keepPrimaryKey)) continue;
 
-                if (perf++ > 0)
+                if (fieldCount++ > 0)
                 {
                     sb.Append(", ");
                 }
                 AddField(command, imdf, fieldVal, sb);
             }
-            if (perf == 0) throw new OrmException("No dirty fields to update");
+            if (fieldCount == 0) throw new OrmException("No dirty fields to update");
 
             // Without conditions the update applies to every row.
             temp = ParseConditions(command, Query.Conditions);
