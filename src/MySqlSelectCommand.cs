@@ -57,8 +57,7 @@ namespace QuaraNo.Orm.MySql
         public override MySqlCommand BuildCommand()
         {
             MySqlCommand command = _provider.CreateCommand(Query);
-            (string commandText, Dictionary<string, iMetaDataField> selectedField) = RenderQuery(command);
-            command.CommandText = commandText;
+            command.CommandText = RenderQuery(command).CommandText;
             return command;
         }
 
@@ -74,9 +73,9 @@ namespace QuaraNo.Orm.MySql
             /*
              * This is intended to be able to assign an alias to a table so that it can be used in a child query.
              */
-            if (Query.Table is MetaDataAliasTable _tbl)
+            if (Query.Table is MetaDataAliasTable aliasTable)
             {
-                Sql.Append(" FROM ").Append(Quote(_tbl.AliasedTable)).Append(" ").Append(_tbl.Name).Append(" ");
+                Sql.Append(" FROM ").Append(Quote(aliasTable.AliasedTable)).Append(" ").Append(aliasTable.Name).Append(" ");
             }
             else
             {
@@ -121,7 +120,7 @@ namespace QuaraNo.Orm.MySql
             // Unique aliases are the default; the option switches to plain field names, which can
             // clash when two tables share a column name.
             bool useUniqueAlias = (query.QueryOptions is null) || (!query.QueryOptions.SQLDontUseUniqueAlias);
-            var _SelectedFields = new Dictionary<string, iMetaDataField>();
+            var aliasMap = new Dictionary<string, iMetaDataField>();
 
             MetaDataFieldCollection selectedFields = query.Fields;
             // No fields given means every field of the query table is selected.
@@ -135,71 +134,71 @@ namespace QuaraNo.Orm.MySql
                 if (fieldCount++ > 0) sql.Append(", ");
 
                 // FIELD:FieldDB.COALESCE("a,b")
-                if (field is MetaDataCoalesceField _fld)
+                if (field is MetaDataCoalesceField coalesceField)
                 {
                     // COALESCE needs at least one argument, so an empty list is rejected before
                     // any SQL is written.
-                    if (_fld.Fields.IsEmpty()) throw new Exception("No fields available for coalesce field reference");
+                    if (coalesceField.Fields.IsEmpty()) throw new Exception("No fields available for coalesce field reference");
 
-                    int _inc = 0;
+                    int columnCount = 0;
                     sql.Append("COALESCE(");
-                    foreach (var f in _fld.Fields)
+                    foreach (var f in coalesceField.Fields)
                     {
-                        sql.Append((_inc++ > 0) ? "," : string.Empty).Append(Quote(f));
+                        sql.Append((columnCount++ > 0) ? "," : string.Empty).Append(Quote(f));
                     }
                     sql.Append(")");
-                    sql.Append(" AS ").Append(Quote(_fld.Name));  // Export result as Alias
-                    _SelectedFields.Add(_fld.Name, field);
+                    sql.Append(" AS ").Append(Quote(coalesceField.Name));  // Export result as Alias
+                    aliasMap.Add(coalesceField.Name, field);
                 }
 
                 // FIELD:[{select count(*) from table t}].c
-                else if (field is MetaDataExpression value)
+                else if (field is MetaDataExpression expression)
                 {
                     // Wrap select statements in parentheses
-                    bool selectStatement = (value.ValueExpression.StartsWith("select", StringComparison.OrdinalIgnoreCase));
+                    bool selectStatement = (expression.ValueExpression.StartsWith("select", StringComparison.OrdinalIgnoreCase));
                     if (selectStatement) sql.Append("(");
                     {
-                        sql.Append(value.ValueExpression);
+                        sql.Append(expression.ValueExpression);
                     }
                     if (selectStatement) sql.Append(")");
                     // An unnamed expression falls back to the positional alias; UniqueAlias never
                     // returns null, so the continue is not reached.
-                    if ((string.IsNullOrEmpty(alias = value.Name))
+                    if ((string.IsNullOrEmpty(alias = expression.Name))
                         && ((alias = UniqueAlias(fieldCount)) is null)) continue;
 
                     sql.Append(" AS ").Append(Quote(alias));
-                    _SelectedFields.Add(alias, field);
+                    aliasMap.Add(alias, field);
                 }
 
                 // FIELD:FieldDB.COND(FieldDB.B==3 && FieldDB.C=="DEF")
-                else if (field is MetaDataFieldConditionAlias _fff)
+                else if (field is MetaDataFieldConditionAlias conditionAlias)
                 {
-                    sql.Append("(").Append(ParseInlineCondition(command, _fff.Condition)).Append(")")
-                        .Append(" as ").Append(Quote(_fff.Name));  // Export result as alias
-                    _SelectedFields.Add(_fff.Name, field);
+                    sql.Append("(").Append(ParseInlineCondition(command, conditionAlias.Condition)).Append(")")
+                        .Append(" as ").Append(Quote(conditionAlias.Name));  // Export result as alias
+                    aliasMap.Add(conditionAlias.Name, field);
                 }
 
                 // FIELD: field with conversion (IS NULL, IS NOT NULL, DATE)
-                else if (field is MetaDataFieldWithConversion _convert)
+                else if (field is MetaDataFieldWithConversion conversion)
                 {
                     // This alias is written unquoted, unlike the named aliases above.
                     alias = (useUniqueAlias) ? UniqueAlias(fieldCount) : field.Name;
 
-                    switch (_convert.Conversion)
+                    switch (conversion.Conversion)
                     {
                         case FieldConversion.IsNull:
                             sql.AppendFormat("({0} IS NULL)", Quote(field, true)).Append(" as ").Append(alias);  // Export result as alias
-                            _SelectedFields.Add(alias, field);
+                            aliasMap.Add(alias, field);
                             break;
 
                         case FieldConversion.IsNotNull:
                             sql.AppendFormat("({0} IS NOT NULL)", Quote(field, true)).Append(" as ").Append(alias);  // Export result as alias
-                            _SelectedFields.Add(alias, field);
+                            aliasMap.Add(alias, field);
                             break;
 
                         case FieldConversion.Date:
                             sql.AppendFormat("DATE({0})", Quote(field, true)).Append(" as ").Append(alias);  // Export result as alias
-                            _SelectedFields.Add(alias, field);
+                            aliasMap.Add(alias, field);
                             break;
 
                         default:
@@ -208,62 +207,62 @@ namespace QuaraNo.Orm.MySql
                 }
 
                 // FIELD: field with aggregation (COUNT, SUM, MAX, ...)
-                else if (field is MetaDataFieldWithAggregation _num)
+                else if (field is MetaDataFieldWithAggregation aggregation)
                 {
                     alias = (useUniqueAlias) ? UniqueAlias(fieldCount) : field.Name;
 
-                    switch (_num.Aggregation)
+                    switch (aggregation.Aggregation)
                     {
                         case FieldAggregation.GroupConcat:
                             // Duplicates are removed and values are joined with a comma.
-                            sql.AppendFormat("GROUP_CONCAT(distinct {0} separator '{1}')", Quote(field, true), ",").Append(" as ").Append(alias);  // Export result as alias
-                            _SelectedFields.Add(alias, field);
+                            sql.AppendFormat("GROUP_CONCAT(distinct {0} separator '{1}')", Quote(field, true), GroupConcatSeparator).Append(" as ").Append(alias);  // Export result as alias
+                            aliasMap.Add(alias, field);
                             break;
 
                         case FieldAggregation.SumDistinct:
                             sql.AppendFormat("COUNT(DISTINCT({0}))", Quote(field, true)).Append(" as ").Append(alias);  // Export result as alias
-                            _SelectedFields.Add(alias, field);
+                            aliasMap.Add(alias, field);
                             break;
 
                         case FieldAggregation.DistinctTop1:
                             sql.AppendFormat("DISTINCT({0})", Quote(field, true)).Append(" as ").Append(alias);  // Export result as alias
-                            _SelectedFields.Add(alias, field);
+                            aliasMap.Add(alias, field);
                             break;
 
                         case FieldAggregation.Count:
                             sql.AppendFormat("COUNT({0})", Quote(field, true)).Append(" as ").Append(alias);  // Export result as alias
-                            _SelectedFields.Add(alias, field);
+                            aliasMap.Add(alias, field);
                             break;
 
                         case FieldAggregation.Sum:
-                            if (_num.Condition is not null)
+                            if (aggregation.Condition is not null)
                             {
                                 // With a condition the sum is taken over the rendered condition,
                                 // so with a boolean condition it counts matching rows, since MySQL
                                 // gives 1 or 0 for true or false.
-                                sql.AppendFormat("SUM({0})", ParseCondition(command, _num.Condition)).Append(" as ").Append(alias);  // Export result as alias
-                                _SelectedFields.Add(alias, field);
+                                sql.AppendFormat("SUM({0})", ParseCondition(command, aggregation.Condition)).Append(" as ").Append(alias);  // Export result as alias
+                                aliasMap.Add(alias, field);
                             }
                             else
                             {
                                 sql.AppendFormat("SUM({0})", Quote(field, true)).Append(" as ").Append(alias);  // Export result as alias
-                                _SelectedFields.Add(alias, field);
+                                aliasMap.Add(alias, field);
                             }
                             break;
 
                         case FieldAggregation.Year:
                             sql.AppendFormat("YEAR({0})", Quote(field, true)).Append(" as ").Append(alias);  // Export result as alias
-                            _SelectedFields.Add(alias, field);
+                            aliasMap.Add(alias, field);
                             break;
 
                         case FieldAggregation.Max:
                             sql.AppendFormat("MAX({0})", Quote(field, true)).Append(" as ").Append(alias);  // Export result as alias
-                            _SelectedFields.Add(alias, field);
+                            aliasMap.Add(alias, field);
                             break;
 
                         case FieldAggregation.Min:
                             sql.AppendFormat("MIN({0})", Quote(field, true)).Append(" as ").Append(alias);  // Export result as alias
-                            _SelectedFields.Add(alias, field);
+                            aliasMap.Add(alias, field);
                             break;
 
                         default:
@@ -277,15 +276,15 @@ namespace QuaraNo.Orm.MySql
                     string valueName = (useUniqueAlias) ? UniqueAlias(fieldCount) : sqlExpression.Name;
                     sql.Append(RenderSqlExpression(command, sqlExpression));
                     sql.Append(" as ").Append(valueName);
-                    _SelectedFields.Add(valueName, field);
+                    aliasMap.Add(valueName, field);
                 }
 
                 // FIELD: alias of another field
-                else if (field is iMetaDataAliasField _field)
+                else if (field is iMetaDataAliasField aliasField)
                 {
                     // StrongName is written as is, not run through Quote.
-                    sql.Append(_field.AliasedField.StrongName).Append(" as ").Append(Quote(_field.Name));
-                    _SelectedFields.Add(_field.Name, field);
+                    sql.Append(aliasField.AliasedField.StrongName).Append(" as ").Append(Quote(aliasField.Name));
+                    aliasMap.Add(aliasField.Name, field);
                 }
 
                 // FIELD:field
@@ -300,11 +299,11 @@ namespace QuaraNo.Orm.MySql
                         alias = field.Name;
                     }
                     sql.Append(Quote(field, true)).Append(" as ").Append(alias);
-                    _SelectedFields.Add(alias, field);
+                    aliasMap.Add(alias, field);
                 }
             }
 
-            return _SelectedFields;
+            return aliasMap;
         }
 
         /// <summary>
