@@ -44,7 +44,7 @@ namespace QuaraNo.Orm.MySql
         /// <returns></returns>
         public virtual MySqlCommand RecursiveListCommand(iMetaDataField selectedField, iMetaDataField keyField, iMetaDataField parentField, iMetaDataField childField, object keyValue, ICondition additionalCondition)
         {
-            var command = new MySqlCommand() { };
+            var command = new MySqlCommand();
 
             var textCmd = new StringBuilder();
 
@@ -52,33 +52,33 @@ namespace QuaraNo.Orm.MySql
             // same table for the join inside the CTE to make sense.
             if (childField.Parent != parentField.Parent) throw new Exception("RecursiveList requires 2 fields of the same table");
             // keyValue(single value(KeyString))
-            var strKeyValue = AddParameter(command, keyValue);
+            var keyValueParameter = AddParameter(command, keyValue);
             
             // These aliases are fixed, so any additional condition is rewritten onto them before
             // rendering.
-            string aliasKey = "parentTbl";
-            string aliasPk = "childTbl";
-            string aliasTable = "ky_fld"; // for select item alias
-            string aliasKeyField = "o"; // for join alias
+            string parentTableAlias = "parentTbl";
+            string childTableAlias = "childTbl";
+            string parentColumnAlias = "ky_fld"; // for select item alias
+            string ancestorAlias = "o"; // for join alias
 
             // The same condition is rewritten twice, once per CTE branch, so it applies to the
             // anchor rows and to every recursive step.
-            var parentAlias = new MetaDataAliasTable(aliasKey, parentField.Parent);
-            var childAlias = new MetaDataAliasTable(aliasPk, childField.Parent);
+            var parentAlias = new MetaDataAliasTable(parentTableAlias, parentField.Parent);
+            var childAlias = new MetaDataAliasTable(childTableAlias, childField.Parent);
 
             // The anchor selects rows whose key equals keyValue; each recursive step joins rows
             // whose child column equals the previous row's parent value (ky_fld), walking up the
             // hierarchy until no match is found.
             textCmd.AppendLine("WITH RECURSIVE ancestor AS (")
-                .AppendLine($"\tSELECT {Quote(aliasKey, selectedField)} as sl_fld, {Quote(aliasKey, parentField)} as {aliasTable}, {Quote(aliasKey, childField)} as pk_fld "
-                    + $"FROM {Quote(parentField.Parent)} as {aliasKey} WHERE {Quote(keyField)} = {strKeyValue}")
+                .AppendLine($"\tSELECT {Quote(parentTableAlias, selectedField)} as sl_fld, {Quote(parentTableAlias, parentField)} as {parentColumnAlias}, {Quote(parentTableAlias, childField)} as pk_fld "
+                    + $"FROM {Quote(parentField.Parent)} as {parentTableAlias} WHERE {Quote(keyField)} = {keyValueParameter}")
                 .AppendLine($"{ParseConditionsWithAliasToSql(command, additionalCondition, parentAlias)}")
                 .AppendLine()
                 .AppendLine("\tUNION ALL")
-                .AppendLine($"\tSELECT {Quote(aliasPk, selectedField)} as sl_fld, {Quote(aliasPk, parentField)} as {aliasTable}, {Quote(aliasPk, childField)} as pk_fld")
-                .AppendLine($"\tFROM {Quote(childField.Parent)} {aliasPk}")
-                .AppendLine($"\tINNER JOIN ancestor {aliasKeyField}") // as o
-                .AppendLine($"\t\tON {Quote(aliasKeyField, aliasTable)}={Quote(aliasPk, childField)}")
+                .AppendLine($"\tSELECT {Quote(childTableAlias, selectedField)} as sl_fld, {Quote(childTableAlias, parentField)} as {parentColumnAlias}, {Quote(childTableAlias, childField)} as pk_fld")
+                .AppendLine($"\tFROM {Quote(childField.Parent)} {childTableAlias}")
+                .AppendLine($"\tINNER JOIN ancestor {ancestorAlias}") // as o
+                .AppendLine($"\t\tON {Quote(ancestorAlias, parentColumnAlias)}={Quote(childTableAlias, childField)}")
                 .AppendLine($"{ParseWhereConditionsWithAliasToSql(command, additionalCondition, childAlias)}")
                 .AppendLine(")")
                 .AppendLine($"SELECT * FROM ancestor;");
@@ -133,8 +133,7 @@ namespace QuaraNo.Orm.MySql
             }
             else if (conditions is not null)
             {
-                ICondition condition = conditions;
-                return ParseCondition(command, condition);
+                return ParseCondition(command, conditions);
             }
             return null;
         }
