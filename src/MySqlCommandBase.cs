@@ -150,7 +150,7 @@ namespace QuaraNo.Orm.MySql
 						{
 							// An alias table renders as the real quoted table followed by its
 							// unquoted alias name.
-							sql.Append(Quote(aliasTable.AliasedTable)).Append(" ").Append((aliasTable).Name);
+							sql.Append(Quote(aliasTable.AliasedTable)).Append(" ").Append(aliasTable.Name);
 						}
 						else
 						{
@@ -180,7 +180,7 @@ namespace QuaraNo.Orm.MySql
 						var aliasTable = tbl as MetaDataAliasTable;
 						if (aliasTable != null)
 						{
-							sql.Append(Quote(aliasTable.AliasedTable)).Append(" ").Append((aliasTable).Name).Append(" ");
+							sql.Append(Quote(aliasTable.AliasedTable)).Append(" ").Append(aliasTable.Name).Append(" ");
 						}
 						else
 						{
@@ -301,7 +301,7 @@ namespace QuaraNo.Orm.MySql
 				{
 					if ((item as ConditionCollection).Count > 0)
 					{
-						condition = ParseConditions(command, (item as ConditionCollection));
+						condition = ParseConditions(command, item as ConditionCollection);
 						if (condition.Length > 0)
 						{
 							if (sCond.Length > 0) sCond.Append(item.Where == WhereCondition.AND ? " AND " : " OR ");
@@ -313,7 +313,7 @@ namespace QuaraNo.Orm.MySql
 				}
 				else if (itemType == typeof(ConditionExpression))
 				{
-					condition = ParseConditionExpression(command, (item as ConditionExpression));
+					condition = ParseConditionExpression(command, item as ConditionExpression);
 					if (condition.Length > 0)
 					{
 						if (sCond.Length > 0) sCond.Append(item.Where == WhereCondition.AND ? " AND " : " OR ");
@@ -322,7 +322,7 @@ namespace QuaraNo.Orm.MySql
 				}
 				else if (itemType == typeof(ConditionMatch))
 				{
-					condition = ParseMatchCondition(command, (item as ConditionMatch));
+					condition = ParseMatchCondition(command, item as ConditionMatch);
 					if (condition.Length > 0)
 					{
 						if (sCond.Length > 0) sCond.Append(item.Where == WhereCondition.AND ? " AND " : " OR ");
@@ -366,13 +366,13 @@ namespace QuaraNo.Orm.MySql
 		{
 			// Names come from the current parameter count. With two parameters already added the
 			// name is @par2, so every name stays unique as long as parameters are only appended.
-			string name = $"{"@"}par{command.Parameters.Count}";
+			string name = $"@par{command.Parameters.Count}";
 			return AddParameter(command, field.FieldType, name, value);
 		}
 
 		protected virtual string AddParameter(MySqlCommand command, Type type, object value)
 		{
-			string name = $"{"@"}par{command.Parameters.Count}";
+			string name = $"@par{command.Parameters.Count}";
 			return AddParameter(command, type, name, value);
 		}
 
@@ -485,7 +485,7 @@ namespace QuaraNo.Orm.MySql
 
 						if (qi.Value is SqlExpression)
 						{
-							var par = RenderSqlExpression(command, ((qi.Value as SqlExpression)));
+							var par = RenderSqlExpression(command, qi.Value as SqlExpression);
 							if ((qi is Condition) && ((Condition)qi).ValueFormat != null)
 							{
 								sCond.Append(string.Format(((Condition)qi).ValueFormat, par));
@@ -548,7 +548,7 @@ namespace QuaraNo.Orm.MySql
 						}
 						else if (qi.Value is SqlExpression)
 						{
-							par = RenderSqlExpression(command, ((qi.Value as SqlExpression)));
+							par = RenderSqlExpression(command, qi.Value as SqlExpression);
 							
 							if ((qi is Condition) && ((Condition)qi).ValueFormat != null)
 							{
@@ -622,7 +622,7 @@ namespace QuaraNo.Orm.MySql
 
             if (cfe.MetaDataFieldEqual is SqlExpression)
             {
-                var exp = RenderSqlExpression(command, ((cfe.MetaDataFieldEqual as SqlExpression)));
+                var exp = RenderSqlExpression(command, cfe.MetaDataFieldEqual as SqlExpression);
 
 				
                 sCond.Append(exp);
@@ -810,14 +810,14 @@ namespace QuaraNo.Orm.MySql
 		{
 			StringBuilder builder = new StringBuilder();
 
-			foreach (var overloadValue in values)
+			foreach (var value in values)
 			{
 				if (builder.Length > 0)
 				{
 					builder.Append(", ");
 				}
 
-				builder.Append(ExpressionValueAsParameter(command, overloadValue));
+				builder.Append(ExpressionValueAsParameter(command, value));
 			}
 			return builder.ToString();
 		}
@@ -841,7 +841,7 @@ namespace QuaraNo.Orm.MySql
 					}
 					else if (type.HasInterface(typeof(iMetaDataField)))
 					{
-						return Quote(((iMetaDataField)value), true);
+						return Quote((iMetaDataField)value, true);
 					}
 					else
 					{
@@ -1113,17 +1113,17 @@ namespace QuaraNo.Orm.MySql
 						}
 						else
 						{
-							var mdfwa = storeOrderBy.field as MetaDataFieldWithAggregation;
-							if (mdfwa != null)
+							var aggregation = storeOrderBy.field as MetaDataFieldWithAggregation;
+							if (aggregation != null)
 							{
-								AppendAggregatorExpression(sql, mdfwa);
+								AppendAggregatorExpression(sql, aggregation);
 							}
 							else
 							{
-								var mdfwt = storeOrderBy.field as MetaDataFieldWithConversion;
-								if (mdfwt != null)
+								var conversion = storeOrderBy.field as MetaDataFieldWithConversion;
+								if (conversion != null)
 								{
-									AppendMetaDataFieldWithConversion(sql, mdfwt);
+									AppendMetaDataFieldWithConversion(sql, conversion);
 								}
 								else
 								{
@@ -1142,7 +1142,7 @@ namespace QuaraNo.Orm.MySql
 									else
 									{
 
-										iMetaDataField field = (storeOrderBy.field);
+										iMetaDataField field = storeOrderBy.field;
 										if (field != null)
 										{
 											// The field is quoted with a table prefix when it has

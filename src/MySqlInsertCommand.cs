@@ -34,8 +34,8 @@ namespace QuaraNo.Orm.MySql
             {
                 // Every column of the table metadata is visited; a column missing from Values
                 // gives a null val and, unless it is key or automatic, is inserted as SQL null.
-                FieldValue val = (Values[field]); // MetaData を元に FieldValue を取り出す
-                object value = val is not null ? (val.Value) : null;
+                FieldValue val = Values[field]; // MetaData を元に FieldValue を取り出す
+                object value = val is not null ? val.Value : null;
 
                 // Primary Key or Automatically anc not dirty, abort (null value wil set default automatically)
                 if ((field.PrimaryKey || field.Automatically) && (val is null || !val.IsDirty || IsDataSourceValue(val))) continue;
