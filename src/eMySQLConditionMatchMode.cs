@@ -1,10 +1,3 @@
-using MySqlConnector;
-using System;
-using System.Buffers;
-using QuaraNo.Common.Collections;
-using QuaraNo.Common.Convert;
-using QuaraNo.Common.Extensions;
-
 namespace QuaraNo.Orm.MySql
 {
     public enum eMySQLConditionMatchMode
